@@ -8,8 +8,10 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using FakeXrmEasy.Abstractions;
+using FakeXrmEasy.Extensions;
 using FakeXrmEasy.Plugins;
 using Microsoft.Xrm.Sdk;
+using Microsoft.Xrm.Sdk.Metadata;
 
 public static class Program
 {
@@ -57,7 +59,25 @@ public static class Program
         }
         IXrmFakedContext context = CrmStandIn.New();
         context.Initialize(records);
+        if (file.TryGetProperty("metadata", out JsonElement metadata))
+            context.InitializeMetadata(metadata.EnumerateArray().Select(Metadata));
         return context;
+    }
+
+    /// <summary>An entity's metadata with its primary id and name, the two attributes that it holds.</summary>
+    static EntityMetadata Metadata(JsonElement item)
+    {
+        string primaryId = item.GetProperty("primaryIdAttribute").GetString();
+        string primaryName = item.GetProperty("primaryNameAttribute").GetString();
+        EntityMetadata entity = new EntityMetadata { LogicalName = item.GetProperty("logicalName").GetString() };
+        entity.SetSealedPropertyValue("PrimaryIdAttribute", primaryId);
+        entity.SetSealedPropertyValue("PrimaryNameAttribute", primaryName);
+        entity.SetSealedPropertyValue("Attributes", new AttributeMetadata[]
+        {
+            new UniqueIdentifierAttributeMetadata { LogicalName = primaryId },
+            new StringAttributeMetadata { LogicalName = primaryName },
+        });
+        return entity;
     }
 
     /// <summary>Creates the plug-in class from the plug-in assembly and runs it with the target.</summary>

@@ -120,6 +120,33 @@ public class PluginTests
         Assert.Single(context.CreateQuery("zendaria_readalert"));
     }
 
+    [Fact]
+    public void Alert_GetsTheNameOfTheRecordThatItsLinkNames()
+    {
+        Entity alert = RunAlert(new Guid("a1000000-0000-0000-0000-000000000001"));
+
+        Assert.Equal("Litware", alert.GetAttributeValue<string>("zendaria_recordname"));
+        Assert.Equal(new[] { 863230000, 863230002 }, alert.GetAttributeValue<OptionSetValueCollection>("zendaria_notificationtype").Select(o => o.Value));
+        Assert.False((bool)alert["zendaria_isalertreaded"]);
+    }
+
+    [Fact]
+    public void Alert_WithALinkOutsideCrm_IsOnlyMarkedUnread()
+    {
+        Entity alert = RunAlert(new Guid("a1000000-0000-0000-0000-000000000002"));
+
+        Assert.False((bool)alert["zendaria_isalertreaded"]);
+        Assert.False(alert.Contains("zendaria_recordname"));
+        Assert.False(alert.Contains("zendaria_notificationtype"));
+    }
+
+    static Entity RunAlert(Guid id)
+    {
+        IXrmFakedContext context = Sample("alert.json", out List<Entity> records);
+        Program.Run(context, "OtherOpertaions.CreateOfAlert", records.Single(r => r.Id == id));
+        return context.CreateQuery("zendaria_alert").Single(a => a.Id == id);
+    }
+
     static Guid Party(Entity email, string field)
     {
         return email.GetAttributeValue<Entity[]>(field).Single().GetAttributeValue<EntityReference>("partyid").Id;
