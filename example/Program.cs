@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json;
 using FakeXrmEasy.Abstractions;
 using FakeXrmEasy.Extensions;
@@ -19,7 +20,7 @@ public static class Program
     {
         if (args.Length < 3)
         {
-            Console.Error.WriteLine("usage: example <plug-in class> <organization file> <target id>");
+            Console.Error.WriteLine("usage: example <plug-in class> <organization file> <target id> [unsecure configuration]");
             return 2;
         }
         JsonElement file = JsonDocument.Parse(File.ReadAllText(args[1])).RootElement;
@@ -27,7 +28,7 @@ public static class Program
         Guid targetId = new Guid(args[2]);
         try
         {
-            Run(context, args[0], records.Single(r => r.Id == targetId));
+            Run(context, args[0], records.Single(r => r.Id == targetId), args.Length > 3 ? args[3] : null);
         }
         catch (Exception ex)
         {
@@ -80,10 +81,15 @@ public static class Program
         return entity;
     }
 
-    /// <summary>Creates the plug-in class from the plug-in assembly and runs it with the target.</summary>
-    public static void Run(IXrmFakedContext context, string className, Entity target)
+    /// <summary>
+    /// Creates the plug-in class from the plug-in assembly as the platform does, with the step's
+    /// configuration when the class takes it, and runs it with the target.
+    /// </summary>
+    public static void Run(IXrmFakedContext context, string className, Entity target, string unsecureConfig = null)
     {
-        IPlugin plugin = (IPlugin)Activator.CreateInstance(typeof(EmailSent.Criteria_Email).Assembly.GetType(className, true));
+        Type type = typeof(EmailSent.Criteria_Email).Assembly.GetType(className, true);
+        ConstructorInfo configured = type.GetConstructor(new[] { typeof(string), typeof(string) });
+        IPlugin plugin = (IPlugin)(configured != null ? configured.Invoke(new object[] { unsecureConfig, null }) : Activator.CreateInstance(type));
         XrmFakedPluginExecutionContext pluginContext = context.GetDefaultPluginContext();
         pluginContext.InputParameters = new ParameterCollection { { "Target", target } };
         pluginContext.Stage = 40;

@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text.Json;
 using FakeXrmEasy.Abstractions;
 using Microsoft.Xrm.Sdk;
@@ -145,6 +147,49 @@ public class PluginTests
         IXrmFakedContext context = Sample("alert.json", out List<Entity> records);
         Program.Run(context, "OtherOpertaions.CreateOfAlert", records.Single(r => r.Id == id));
         return context.CreateQuery("zendaria_alert").Single(a => a.Id == id);
+    }
+
+    [Fact]
+    public void SendSms_MarksTheMessageSentOnceTheRelayTookIt()
+    {
+        Entity message = SendSms(1, out string relayed);
+
+        Assert.Equal("sent from +4780000000 to +4790000001: The meeting starts at ten", relayed.Trim());
+        Assert.Equal(1, message.GetAttributeValue<OptionSetValue>("statecode").Value);
+        Assert.Equal(863230000, message.GetAttributeValue<OptionSetValue>("statuscode").Value);
+    }
+
+    [Fact]
+    public void SendSms_WithTheTemplateFlag_SendsTheTemplateText()
+    {
+        SendSms(2, out string relayed);
+
+        Assert.Equal("sent from +4780000000 to +4790000002: Your order is on its way", relayed.Trim());
+    }
+
+    [Fact]
+    public void SendSms_RefusedByTheRelay_LeavesTheMessageAsItWas()
+    {
+        Entity message = SendSms(3, out string relayed);
+
+        Assert.Equal("refused: MessageBody is empty", relayed.Trim());
+        Assert.Equal(0, message.GetAttributeValue<OptionSetValue>("statecode").Value);
+        Assert.False(message.Contains("statuscode"));
+    }
+
+    /// <summary>Runs the sample's n-th SendSMS operation with a relay on a free loopback port as its address.</summary>
+    static Entity SendSms(int n, out string relayed)
+    {
+        TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        string prefix = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+        probe.Stop();
+        StringWriter log = new StringWriter();
+        IXrmFakedContext context = Sample("sendsms.json", out List<Entity> records);
+        using (HttpListener relay = SmsRelay.Start(prefix, log))
+            Program.Run(context, "SendSMS.sendSMS", records.Single(r => r.Id == new Guid("0e000000-0000-0000-0000-00000000000" + n)), prefix + "SMSService.svc/SendSMS");
+        relayed = log.ToString();
+        return context.CreateQuery("zendaria_smsmessage").Single(m => m.Id == new Guid("50000000-0000-0000-0000-00000000000" + n));
     }
 
     static Guid Party(Entity email, string field)

@@ -22,6 +22,20 @@ namespace SendSMS
     /// </summary>
     public class sendSMS : IPlugin
     {
+        // The relay service's address: the plug-in step's unsecure configuration, when it is set.
+        string url = "https://messaging-relay.example/SMSService.svc/SendSMS";
+
+        /// <summary>
+        /// CRM hands a plug-in its step's unsecure and secure configuration through this constructor.
+        /// </summary>
+        public sendSMS(string unsecureConfig, string secureConfig)
+        {
+            if (!string.IsNullOrEmpty(unsecureConfig))
+            {
+                url = unsecureConfig;
+            }
+        }
+
         public void Execute(IServiceProvider serviceProvider)
         {
             // Obtain the tracing service from the service provider.
@@ -239,7 +253,6 @@ namespace SendSMS
 
                              
 
-                                    string url = "https://messaging-relay.example/SMSService.svc/SendSMS";
                                     var request = (HttpWebRequest)WebRequest.Create(new Uri(url));
                                     request.Accept = "application/json";
                                     request.ContentType = "application/json";
