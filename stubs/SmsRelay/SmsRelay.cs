@@ -29,13 +29,18 @@ public static class SmsRelay
         listener.Start();
         new Thread(() =>
         {
-            try
+            while (true)
             {
-                while (true)
-                    Answer(listener.GetContext(), log);
-            }
-            catch (Exception) when (!listener.IsListening)
-            {
+                HttpListenerContext context;
+                try
+                {
+                    context = listener.GetContext();
+                }
+                catch (Exception) // the listener was closed, which may fail GetContext before IsListening turns false
+                {
+                    return;
+                }
+                Answer(context, log);
             }
         }) { IsBackground = true }.Start();
         return listener;
