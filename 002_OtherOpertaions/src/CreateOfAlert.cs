@@ -34,11 +34,12 @@ namespace OtherOpertaions
 
                         if (createdRecordURL.Contains("dynamics.com"))
                         {
-                            var parts = createdRecordURL.Split('&');
+                            var parts = createdRecordURL.Split('?', '&');
+                            var idParameter = Array.Find(parts, part => part.StartsWith("id="));
 
-                            if (parts.Length > 1 && parts[1].Contains("id="))
+                            if (idParameter != null)
                             {
-                                parts = parts[1].Split('=');
+                                parts = idParameter.Split('=');
                                 var getRecordId = parts[1].ToLower();
 
                                 if (getRecordId != null && getRecordId != "")
