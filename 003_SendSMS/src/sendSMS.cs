@@ -271,14 +271,16 @@ namespace SendSMS
                                     objStream.Close();
 
                                     // GetResponse throws a WebException for an error HTTP status,
-                                    // so control goes to the catch and the message keeps its
-                                    // current state.
+                                    // so control goes to the catch, which fails the step, and the
+                                    // message keeps its current state.
                                     var httpResponse = request.GetResponse();
                                     var result2 = httpResponse.GetResponseStream();
                                     StreamReader reader = new StreamReader(result2);
                                     DataContractJsonSerializer serializer1 = new DataContractJsonSerializer(typeof(ResponseSMSData));
 
                                     MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(reader.ReadToEnd()));
+                                    reader.Close();
+                                    httpResponse.Close();
 
 
                                     ResponseSMSData RespData = (ResponseSMSData)serializer1.ReadObject(ms);
@@ -302,7 +304,7 @@ namespace SendSMS
                                 }
                                 catch (Exception ex)
                                 {
-
+                                    throw new InvalidPluginExecutionException("The SMS message could not be sent: " + ex.Message, ex);
                                 }
                             }
 
