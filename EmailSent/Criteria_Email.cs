@@ -34,7 +34,7 @@ namespace EmailSent
             {
                 Entity entity = (Entity)(context.InputParameters["Target"]);
                 IOrganizationServiceFactory factory = (IOrganizationServiceFactory)serviceProvider.GetService(typeof(IOrganizationServiceFactory));
-                IOrganizationService service = (IOrganizationService)factory.CreateOrganizationService(context.UserId);
+                IOrganizationService service = factory.CreateOrganizationService(context.UserId);
                 Guid criteriaid = entity.Id;
                 // Both filters are ANDed at the top level, so only this rule's row matches, and
                 // only when email or SMS is switched on. A rule with both flags off returns no
@@ -50,27 +50,27 @@ namespace EmailSent
                     string primaryfieldname = records[0].Attributes["zendaria_primaryfieldname"].ToString();
                     string primaryfieldid = records[0].Attributes["zendaria_primaryfieldid"].ToString();
                     string entity_name = records[0].Attributes["zendaria_entity"].ToString();
-                    string webresourceurl = records[0].Attributes["zendaria_serverurl"].ToString();
+                    string serverurl = records[0].Attributes["zendaria_serverurl"].ToString();
                     string description = records[0].Attributes["zendaria_description"].ToString();
-                    string error_image = "";
+                    string level_image = "";
                     string level = records[0].Attributes["zendaria_level"].ToString();
 
                     // The comparison is exact and case-sensitive. Any other level leaves
-                    // error_image empty, so the email has no icon.
+                    // level_image empty, so the email has no icon.
                     if (level == "Info")
                     {
-                        error_image = "<img style='vertical-align:middle;' src='" + webresourceurl + "/WebResources/zendaria_icon_information_16'>";
+                        level_image = "<img style='vertical-align:middle;' src='" + serverurl + "/WebResources/zendaria_icon_information_16'>";
                     }
                     else if (level == "Error")
                     {
-                        error_image = "<img style='vertical-align:middle;' src='" + webresourceurl + "/WebResources/zendaria_icon_warning_16'>";
+                        level_image = "<img style='vertical-align:middle;' src='" + serverurl + "/WebResources/zendaria_icon_warning_16'>";
                     }
                     else if (level == "Critical")
                     {
-                        error_image = "<img style='vertical-align:middle;' src='" + webresourceurl + "/WebResources/zendaria_icon_critical_16'>";
+                        level_image = "<img style='vertical-align:middle;' src='" + serverurl + "/WebResources/zendaria_icon_critical_16'>";
                     }
                     // The rule's creator becomes the sender ("from") of every alert email.
-                    Guid id_user = new Guid(((EntityReference)(records[0].Attributes["createdby"])).Id.ToString());
+                    Guid id_user = ((EntityReference)records[0].Attributes["createdby"]).Id;
                     List<EmailUserDetails> listofusers = null;
                     if (records[0].Attributes.Contains("zendaria_alert_users"))
                     {
@@ -79,10 +79,10 @@ namespace EmailSent
                         // and "name" keys, matching EmailUserDetails. If the text is not that
                         // shape, ReadObject throws or the cast yields null. With a null list, both
                         // email and SMS are skipped.
-                        MemoryStream stream1 = new MemoryStream(Encoding.UTF8.GetBytes(idsofuser));
+                        MemoryStream stream = new MemoryStream(Encoding.UTF8.GetBytes(idsofuser));
                         DataContractJsonSerializer ser = new DataContractJsonSerializer(typeof(List<EmailUserDetails>));
-                        listofusers = ser.ReadObject(stream1) as List<EmailUserDetails>;
-                        stream1.Close();
+                        listofusers = ser.ReadObject(stream) as List<EmailUserDetails>;
+                        stream.Close();
                     }
                     if (records[0].Attributes.Contains("zendaria_isemail"))
                     {
@@ -97,11 +97,11 @@ namespace EmailSent
                             {
                                 for (int k = 0; k < listofusers.Count; k++)
                                 {
-                                    Entity enti = new Entity("email");
+                                    Entity email = new Entity("email");
                                     string userfullname = listofusers[k].name;
                                     string Html = "";
                                     Html = Html + "Hi " + WebUtility.HtmlEncode(userfullname) + ",<br><div><div id=\"signature\"></div></div><div><br></div>";
-                                    Html = Html + "<div>" + error_image + " <b> " + WebUtility.HtmlEncode(records[0].Attributes["zendaria_description"].ToString()) + "</b></div></br>";
+                                    Html = Html + "<div>" + level_image + " <b> " + WebUtility.HtmlEncode(records[0].Attributes["zendaria_description"].ToString()) + "</b></div></br>";
                                     Html = Html + "<div><b>" + WebUtility.HtmlEncode(entity_name) + ": </b></div>";
                                     foreach (Entity record in collection.Entities)
                                     {
@@ -112,36 +112,36 @@ namespace EmailSent
                                         // sent.
                                         Guid id_Value = new Guid(record.Attributes[primaryfieldid].ToString());
                                         string Primary_FieldValue = record.Attributes[primaryfieldname].ToString();
-                                        Entity[] tempEntities = new Entity[1];
-                                        Entity[] tocounts = new Entity[1];
-                                        tempEntities[0] = new Entity("activityparty");
-                                        tempEntities[0]["partyid"] = new EntityReference("systemuser", id_user);
-                                        tocounts[0] = new Entity("activityparty");
-                                        tocounts[0]["partyid"] = new EntityReference("systemuser", listofusers[k].id);
-                                        enti.LogicalName = "email";
-                                        enti["subject"] = "Smart Alerts:Criteria fulfilled Notification";
+                                        Entity[] fromParties = new Entity[1];
+                                        Entity[] toParties = new Entity[1];
+                                        fromParties[0] = new Entity("activityparty");
+                                        fromParties[0]["partyid"] = new EntityReference("systemuser", id_user);
+                                        toParties[0] = new Entity("activityparty");
+                                        toParties[0]["partyid"] = new EntityReference("systemuser", listofusers[k].id);
+                                        email.LogicalName = "email";
+                                        email["subject"] = "Smart Alerts:Criteria fulfilled Notification";
                                         // Html is created once per user but grows with each
                                         // record, so links build up in order. After the loop the
                                         // email holds one table per matching record. For example,
                                         // three matches give three links in one email.
-                                        Html = Html + "<br/>" + "<table><tr><td><a href='" + WebUtility.HtmlEncode(webresourceurl) + "/main.aspx?etn=" + WebUtility.HtmlEncode(primaryentityname) + "&id=" + id_Value + "&pagetype=entityrecord' target='_blank'>" + WebUtility.HtmlEncode(Primary_FieldValue) + "</a></td></tr>" + "";
+                                        Html = Html + "<br/>" + "<table><tr><td><a href='" + WebUtility.HtmlEncode(serverurl) + "/main.aspx?etn=" + WebUtility.HtmlEncode(primaryentityname) + "&id=" + id_Value + "&pagetype=entityrecord' target='_blank'>" + WebUtility.HtmlEncode(Primary_FieldValue) + "</a></td></tr>" + "";
                                         Html = Html + "</table>";
-                                        enti["description"] = Html;
-                                        enti["to"] = tocounts;
-                                        enti["from"] = tempEntities;
+                                        email["description"] = Html;
+                                        email["to"] = toParties;
+                                        email["from"] = fromParties;
 
                                     }
                                     // One email is created and sent per listed user, after all
                                     // records have been added, not one per record. If the loop
-                                    // body never ran, enti would have no subject or recipients.
-                                    Guid emailId = service.Create(enti);
+                                    // body never ran, email would have no subject or recipients.
+                                    Guid emailId = service.Create(email);
                                     SendEmailRequest sendEmailreq = new SendEmailRequest();
                                     sendEmailreq.EmailId = emailId;
                                     sendEmailreq.IssueSend = true;
                                     // An empty tracking token with IssueSend true sends the email
                                     // straight away.
                                     sendEmailreq.TrackingToken = "";
-                                    SendEmailResponse sendEmailresp = (SendEmailResponse)service.Execute(sendEmailreq);
+                                    service.Execute(sendEmailreq);
                                 }
                             }
 
@@ -158,49 +158,49 @@ namespace EmailSent
                             // Only the first enabled alert settings row is used. If no row is
                             // enabled, no SMS records are made.
                             query = new QueryExpression() { EntityName = "zendaria_alertsettings", ColumnSet = new ColumnSet("zendaria_twiliofrom", "zendaria_twilioauthtoken", "zendaria_twilioaccountsid", "zendaria_issmsalertenabled"), Criteria = { Filters = { new FilterExpression() { FilterOperator = LogicalOperator.And, Conditions = { new ConditionExpression("zendaria_issmsalertenabled", ConditionOperator.Equal, true) } } } } };
-                            var records1 = service.RetrieveMultiple(query).Entities;
-                            if (records1.Count > 0)
+                            var settingrecords = service.RetrieveMultiple(query).Entities;
+                            if (settingrecords.Count > 0)
                             {
-                                string tophonenumber = records1[0].Attributes["zendaria_twiliofrom"].ToString();
-                                string authofphonenumber = records1[0].Attributes["zendaria_twilioauthtoken"].ToString();
-                                string accountid = records1[0].Attributes["zendaria_twilioaccountsid"].ToString();
+                                string fromphonenumber = settingrecords[0].Attributes["zendaria_twiliofrom"].ToString();
+                                string authtoken = settingrecords[0].Attributes["zendaria_twilioauthtoken"].ToString();
+                                string accountsid = settingrecords[0].Attributes["zendaria_twilioaccountsid"].ToString();
                                 for (int n = 0; n < listofusers.Count; n++)
                                 {
                                     // The phone numbers are looked up per user with a separate
                                     // query. A user id that matches no systemuser is skipped
                                     // without error.
                                     query = new QueryExpression() { EntityName = "systemuser", ColumnSet = new ColumnSet("fullname", "address1_telephone1", "address1_telephone2", "address1_telephone3"), Criteria = { Filters = { new FilterExpression() { FilterOperator = LogicalOperator.And, Conditions = { new ConditionExpression("systemuserid", ConditionOperator.Equal, listofusers[n].id) } } } } };
-                                    var records2 = service.RetrieveMultiple(query).Entities;
-                                    if (records2.Count > 0)
+                                    var userrecords = service.RetrieveMultiple(query).Entities;
+                                    if (userrecords.Count > 0)
                                     {
                                         string phonenumbertosend = "";
                                         // The first phone field that holds a value wins, checked
                                         // in the order telephone1, telephone2, telephone3.
-                                        if (records2[0].Attributes.Contains("address1_telephone1"))
+                                        if (userrecords[0].Attributes.Contains("address1_telephone1"))
                                         {
-                                            phonenumbertosend = Convert.ToString(records2[0].Attributes["address1_telephone1"]);
+                                            phonenumbertosend = Convert.ToString(userrecords[0].Attributes["address1_telephone1"]);
                                         }
-                                        else if (records2[0].Attributes.Contains("address1_telephone2"))
+                                        else if (userrecords[0].Attributes.Contains("address1_telephone2"))
                                         {
-                                            phonenumbertosend = Convert.ToString(records2[0].Attributes["address1_telephone2"]);
+                                            phonenumbertosend = Convert.ToString(userrecords[0].Attributes["address1_telephone2"]);
                                         }
-                                        else if (records2[0].Attributes.Contains("address1_telephone3"))
+                                        else if (userrecords[0].Attributes.Contains("address1_telephone3"))
                                         {
-                                            phonenumbertosend = Convert.ToString(records2[0].Attributes["address1_telephone3"]);
+                                            phonenumbertosend = Convert.ToString(userrecords[0].Attributes["address1_telephone3"]);
                                         }
                                         // Users with no phone number get no SMS record.
                                         if (phonenumbertosend != "")
                                         {
                                             SMSData sData = new SMSData();
-                                            sData.AccountSID = accountid.ToString();
-                                            sData.AuthToken = authofphonenumber.ToString();
-                                            sData.FromMobileNumber = tophonenumber.ToString();
-                                            sData.ToMobileNumber = phonenumbertosend.ToString();
+                                            sData.AccountSID = accountsid;
+                                            sData.AuthToken = authtoken;
+                                            sData.FromMobileNumber = fromphonenumber;
+                                            sData.ToMobileNumber = phonenumbertosend;
                                             sData.MessageBody = description;
                                             Entity sms = new Entity("zendaria_smsmessage");
                                             sms["subject"] = description;
                                             sms["zendaria_smsmessagebody"] = description;
-                                            sms["zendaria_phonenumber"] = phonenumbertosend.ToString();
+                                            sms["zendaria_phonenumber"] = phonenumbertosend;
                                             Guid sms_id = service.Create(sms);
                                             // The status is set by a separate update after Create,
                                             // so the new record is first created in its default
@@ -236,7 +236,7 @@ namespace EmailSent
         public string name { get; set; }
     }
     /// <summary>
-    /// Data Conyract class to get the SMS data
+    /// Data contract class to get the SMS data
     /// </summary>
     [DataContract]
     public class SMSData
