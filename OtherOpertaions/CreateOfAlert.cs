@@ -5,7 +5,6 @@ namespace OtherOpertaions
     using Microsoft.Xrm.Sdk.Metadata;
     using Microsoft.Xrm.Sdk.Query;
     using System;
-    using System.Collections.Generic;
 
     public class CreateOfAlert : IPlugin
     {
@@ -28,71 +27,66 @@ namespace OtherOpertaions
 
                 if (result.Attributes.Contains("zendaria_entity_recordid"))
                 {
-                    if (result.Attributes.Contains("zendaria_entity_recordid"))
+                    var createdRecordURL = result.Attributes["zendaria_entity_recordid"].ToString();
+
+                    if (createdRecordURL.Contains("dynamics.com"))
                     {
-                        var createdRecordURL = result.Attributes["zendaria_entity_recordid"].ToString();
+                        var parts = createdRecordURL.Split('?', '&');
+                        var idParameter = Array.Find(parts, part => part.StartsWith("id="));
 
-                        if (createdRecordURL.Contains("dynamics.com"))
+                        if (idParameter != null)
                         {
-                            var parts = createdRecordURL.Split('?', '&');
-                            var idParameter = Array.Find(parts, part => part.StartsWith("id="));
+                            parts = idParameter.Split('=');
+                            var relatedRecordId = parts[1].ToLower();
 
-                            if (idParameter != null)
+                            if (relatedRecordId != null && relatedRecordId != "")
                             {
-                                parts = idParameter.Split('=');
-                                var getRecordId = parts[1].ToLower();
+                                var updateAlert = service.Retrieve("zendaria_alert", recordId, new ColumnSet("zendaria_notificationtype", "zendaria_entitylogicalname", "zendaria_recordname"));
 
-                                if (getRecordId != null && getRecordId != "")
+                                if (updateAlert.Attributes.Contains("zendaria_entitylogicalname"))
                                 {
-                                    var updateAlert = service.Retrieve("zendaria_alert", recordId, new ColumnSet("zendaria_notificationtype", "zendaria_entitylogicalname", "zendaria_recordname"));
+                                    var entityLogicalName = updateAlert.Attributes["zendaria_entitylogicalname"].ToString();
 
-                                    if (updateAlert.Attributes.Contains("zendaria_entitylogicalname"))
+                                    RetrieveAllEntitiesRequest request = new RetrieveAllEntitiesRequest();
+
+                                    request.EntityFilters = EntityFilters.Entity;
+                                    RetrieveAllEntitiesResponse response = (RetrieveAllEntitiesResponse)service.Execute(request);
+                                    EntityMetadata[] entities = response.EntityMetadata;
+
+                                    foreach (EntityMetadata entityMetadata in entities)
                                     {
-                                        var entityLogicalName = updateAlert.Attributes["zendaria_entitylogicalname"].ToString();
-                                        Dictionary<string, string> schemaList = new Dictionary<string, string>();
+                                        Console.WriteLine(entityMetadata.LogicalName);
 
-                                        RetrieveAllEntitiesRequest request = new RetrieveAllEntitiesRequest();
-                                        RetrieveAllEntitiesResponse response = new RetrieveAllEntitiesResponse();
-
-                                        request.EntityFilters = EntityFilters.Entity;
-                                        response = (RetrieveAllEntitiesResponse)service.Execute(request);
-                                        EntityMetadata[] entities = response.EntityMetadata;
-
-                                        foreach (EntityMetadata entityName in entities)
+                                        if (entityMetadata.LogicalName == entityLogicalName)
                                         {
-                                            Console.WriteLine(entityName.LogicalName);
+                                            string primaryIdAttributeName = entityMetadata.PrimaryIdAttribute;
+                                            string primaryNameAttributeName = entityMetadata.PrimaryNameAttribute;
 
-                                            if (entityName.LogicalName == entityLogicalName)
+                                            Entity relatedRecord = service.Retrieve(entityMetadata.LogicalName, new Guid(relatedRecordId), new ColumnSet(primaryIdAttributeName, primaryNameAttributeName));
+
+                                            if (relatedRecord.Attributes.Contains(primaryNameAttributeName))
                                             {
-                                                string primaryIdAttributeName = entityName.PrimaryIdAttribute;
-                                                string primaryNameAttributeName = entityName.PrimaryNameAttribute;
+                                                OptionSetValueCollection alertTypes = new OptionSetValueCollection();
+                                                alertTypes.Add(new OptionSetValue(863230000));
+                                                alertTypes.Add(new OptionSetValue(863230002));
 
-                                                Entity relatedEntities = service.Retrieve(entityName.LogicalName, new Guid(getRecordId), new ColumnSet(primaryIdAttributeName, primaryNameAttributeName));
-
-                                                if (relatedEntities.Attributes.Contains(primaryNameAttributeName))
-                                                {
-                                                    OptionSetValueCollection alertTypes = new OptionSetValueCollection();
-                                                    alertTypes.Add(new OptionSetValue(863230000));
-                                                    alertTypes.Add(new OptionSetValue(863230002));
-
-                                                    updateAlert["zendaria_notificationtype"] = alertTypes;
-                                                    updateAlert["zendaria_isalertreaded"] = false;
-                                                    updateAlert["zendaria_recordname"] = relatedEntities.Attributes[primaryNameAttributeName];
-                                                    service.Update(updateAlert);
-                                                }
+                                                updateAlert["zendaria_notificationtype"] = alertTypes;
+                                                updateAlert["zendaria_isalertreaded"] = false;
+                                                updateAlert["zendaria_recordname"] = relatedRecord.Attributes[primaryNameAttributeName];
+                                                service.Update(updateAlert);
                                             }
                                         }
                                     }
                                 }
                             }
                         }
-                        else
-                        {
-                            var updateAlert = service.Retrieve("zendaria_alert", recordId, new ColumnSet("zendaria_notificationtype"));
+                    }
+                    else
+                    {
+                        var updateAlert = service.Retrieve("zendaria_alert", recordId, new ColumnSet("zendaria_notificationtype"));
 
-                            updateAlert["zendaria_isalertreaded"] = false;
-                            service.Update(updateAlert);
-                        }
+                        updateAlert["zendaria_isalertreaded"] = false;
+                        service.Update(updateAlert);
                     }
                 }
             }
