@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Text;
 
 using Microsoft.Xrm.Sdk;
@@ -10,7 +9,6 @@ using Microsoft.Xrm.Sdk.Query;
 
 namespace SendSMS
 {
-    using System;
     using System.Net;
     using System.IO;
     using System.Runtime.Serialization;
@@ -58,27 +56,24 @@ namespace SendSMS
                 // that user's privileges.
                 IOrganizationService organizationService = serviceFactory.CreateOrganizationService(context.UserId);
 
-            Guid _recordId = entity.Id;
-
             // Any other entity is ignored and nothing is changed.
             if (entity.LogicalName != "zendaria_otheroperation")
             {
                 return;
             }
 
-            var accountId = entity.Id;
             // The comments attribute must be present. The attribute indexer throws when the key is
             // missing.
-            var commentstmp = entity.Attributes["zendaria_comments"].ToString();
+            var comments = entity.Attributes["zendaria_comments"].ToString();
           
-            if(commentstmp == "SendSMS")
+            if(comments == "SendSMS")
             {
                 // The target must carry the message reference. The cast throws if the value is not
                 // an EntityReference.
-                Guid activityid = new Guid(((EntityReference)entity.Attributes["zendaria_smsmessageid"]).Id.ToString());
+                Guid activityid = ((EntityReference)entity.Attributes["zendaria_smsmessageid"]).Id;
                 
                 #region GetSMSSettings
-                QueryExpression querybysetting = new QueryExpression
+                QueryExpression query = new QueryExpression
                 {
                     EntityName = "zendaria_alertsettings",
                     ColumnSet = new ColumnSet("zendaria_twiliofrom", "zendaria_twilioauthtoken",
@@ -104,7 +99,7 @@ namespace SendSMS
                       
               // Only the first enabled settings row is used. The query sets no ordering, so with
               // several enabled rows the choice is not fixed. With none, nothing is sent.
-              DataCollection<Entity> collectionsmssettings = organizationService.RetrieveMultiple(querybysetting).Entities;
+              DataCollection<Entity> collectionsmssettings = organizationService.RetrieveMultiple(query).Entities;
                     #endregion
                         if(collectionsmssettings.Count>0)
                     {
@@ -117,7 +112,7 @@ namespace SendSMS
 
 
 
-                        querybysetting = new QueryExpression
+                        query = new QueryExpression
                         {
                             EntityName = "zendaria_smsmessage",
                             ColumnSet = new ColumnSet("zendaria_smsmessagebody","zendaria_phonenumber", "zendaria_usesmstemplate", "zendaria_smstemplate"),
@@ -142,7 +137,7 @@ namespace SendSMS
 
 
                         // Zero matching messages means nothing is sent.
-                        DataCollection<Entity> collectionsms = organizationService.RetrieveMultiple(querybysetting).Entities;
+                        DataCollection<Entity> collectionsms = organizationService.RetrieveMultiple(query).Entities;
 
                         if (collectionsms.Count > 0)
                         {
@@ -161,17 +156,17 @@ namespace SendSMS
                                 {
                                     // The boxed bool prints as "True" or "False", which
                                     // Convert.ToBoolean parses back.
-                                    bool bluseSMSTemplate = Convert.ToBoolean(collectionsms[0].Attributes["zendaria_usesmstemplate"].ToString());
-                                    if (bluseSMSTemplate)
+                                    bool useSMSTemplate = Convert.ToBoolean(collectionsms[0].Attributes["zendaria_usesmstemplate"].ToString());
+                                    if (useSMSTemplate)
                                     {
                                         if (collectionsms[0].Attributes.Contains("zendaria_smstemplate"))
                                         {
 
-                                            Guid _smstemplateId = new Guid(((EntityReference)collectionsms[0].Attributes["zendaria_smstemplate"]).Id.ToString());
+                                            Guid smsTemplateId = ((EntityReference)collectionsms[0].Attributes["zendaria_smstemplate"]).Id;
 
 
 
-                                            querybysetting = new QueryExpression
+                                            query = new QueryExpression
                                             {
                                                 EntityName = "zendaria_smstemplate",
                                                 ColumnSet = new ColumnSet("zendaria_description", "zendaria_name"),
@@ -184,7 +179,7 @@ namespace SendSMS
 
                         Conditions=
                         {
-                        new ConditionExpression("zendaria_smstemplateid",ConditionOperator.Equal,_smstemplateId),
+                        new ConditionExpression("zendaria_smstemplateid",ConditionOperator.Equal,smsTemplateId),
 
 }
 }
@@ -195,8 +190,8 @@ namespace SendSMS
 
 
 
-                                            DataCollection<Entity> collectiontemplates = organizationService.RetrieveMultiple(querybysetting).Entities;
-                                            if (collectiontemplates.Count() > 0)
+                                            DataCollection<Entity> collectiontemplates = organizationService.RetrieveMultiple(query).Entities;
+                                            if (collectiontemplates.Count > 0)
                                             {
                                                 strmsgbody = collectiontemplates[0].Attributes["zendaria_description"].ToString();
 
@@ -221,12 +216,12 @@ namespace SendSMS
                                 }
                                 strnumber = collectionsms[0].Attributes["zendaria_phonenumber"].ToString();
 
-                                SMSData _SMSData = new SMSData();
-                                _SMSData.AccountSID = accountsid.ToString();
-                                _SMSData.AuthToken = authtoken.ToString();
-                                _SMSData.FromMobileNumber = fromnumber.ToString();
-                                _SMSData.ToMobileNumber = strnumber.ToString();
-                                _SMSData.MessageBody = strmsgbody;
+                                SMSData smsData = new SMSData();
+                                smsData.AccountSID = accountsid;
+                                smsData.AuthToken = authtoken;
+                                smsData.FromMobileNumber = fromnumber;
+                                smsData.ToMobileNumber = strnumber;
+                                smsData.MessageBody = strmsgbody;
                                 MemoryStream memoryStream = new MemoryStream();
 
                                 // The JSON keys are the property names (AccountSID, AuthToken,
@@ -235,7 +230,7 @@ namespace SendSMS
                                 // relay service receives.
                                 DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(SMSData));
 
-                                serializer.WriteObject(memoryStream, _SMSData);
+                                serializer.WriteObject(memoryStream, smsData);
                                 // Rewind after writing so the reader returns the whole JSON text,
                                 // not an empty string.
                                 memoryStream.Position = 0;
@@ -244,8 +239,6 @@ namespace SendSMS
                                 var data = streamReader.ReadToEnd();
 
 
-
-                                ResponseSMSData _RespData = new ResponseSMSData();
 
                                 try
                                 {
@@ -261,35 +254,34 @@ namespace SendSMS
 
 
 
-                                    string val = data;
                                     // Create POST data and convert it to a byte array.
 
                                     UTF8Encoding encoding = new UTF8Encoding();
-                                    byte[] byte1 = encoding.GetBytes(val);
+                                    byte[] bytes = encoding.GetBytes(data);
                                     Stream objStream = request.GetRequestStream();
-                                    objStream.Write(byte1, 0, byte1.Length);
+                                    objStream.Write(bytes, 0, bytes.Length);
                                     objStream.Close();
 
                                     // GetResponse throws a WebException for an error HTTP status,
                                     // so control goes to the catch, which fails the step, and the
                                     // message keeps its current state.
                                     var httpResponse = request.GetResponse();
-                                    var result2 = httpResponse.GetResponseStream();
-                                    StreamReader reader = new StreamReader(result2);
-                                    DataContractJsonSerializer serializer1 = new DataContractJsonSerializer(typeof(ResponseSMSData));
+                                    var responseStream = httpResponse.GetResponseStream();
+                                    StreamReader reader = new StreamReader(responseStream);
+                                    DataContractJsonSerializer responseSerializer = new DataContractJsonSerializer(typeof(ResponseSMSData));
 
                                     MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(reader.ReadToEnd()));
                                     reader.Close();
                                     httpResponse.Close();
 
 
-                                    ResponseSMSData RespData = (ResponseSMSData)serializer1.ReadObject(ms);
+                                    ResponseSMSData responseData = (ResponseSMSData)responseSerializer.ReadObject(ms);
 
 
                                     // The message is marked only when the relay reports success.
                                     // State and status are written in one update so the pair
                                     // changes together.
-                                    if (RespData.IsSuccess)
+                                    if (responseData.IsSuccess)
                                     {
 
                                         // Only these two columns are retrieved, so the update
@@ -315,7 +307,7 @@ namespace SendSMS
 
 
                 }
-                else if(commentstmp == "ReadAlerts")
+                else if(comments == "ReadAlerts")
                 {
                     if (entity.Attributes.Contains("zendaria_alertids")
                         && entity.Attributes.Contains("zendaria_entity_recordid"))
@@ -326,17 +318,16 @@ namespace SendSMS
                         // separator yields an empty string that new Guid rejects with a
                         // FormatException. That exception ends the loop after the records already
                         // created.
-                        string[] _arr = strIds.Split(new string[] { "||" }, StringSplitOptions.None);
+                        string[] alertIds = strIds.Split(new string[] { "||" }, StringSplitOptions.None);
                         string strEntityRecordId = entity.Attributes["zendaria_entity_recordid"].ToString();
-                        int _count = _arr.Count();
 
-                        for (int i = 0; i < _count; i++)
+                        for (int i = 0; i < alertIds.Length; i++)
                         {
-                            Guid _id = new Guid(_arr[i]);
+                            Guid alertId = new Guid(alertIds[i]);
                            
                             Entity readAlert = new Entity("zendaria_readalert");
 
-                            readAlert["zendaria_alertid"] = new EntityReference("zendaria_alert",_id);
+                            readAlert["zendaria_alertid"] = new EntityReference("zendaria_alert",alertId);
                             // The record id is stored as text, not as a reference, so it can point
                             // at any entity type.
                             readAlert["zendaria_entity_recordid"] = strEntityRecordId;
